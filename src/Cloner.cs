@@ -41,7 +41,7 @@ namespace Anomalies {
         }
 
         // keepAnimators: the animators to leave running on the copy, paired with the real ones they mirror
-        internal static Copy Make(GameObject src, Transform parent, Vector3 pos, Quaternion rot, HashSet<Animator>? keepAnimators) {
+        internal static Copy Make(GameObject src, Transform parent, Vector3 pos, Quaternion rot, HashSet<Animator>? keepAnimators = null) {
             var holder = new GameObject("Anomalies.CloneHolder");
             holder.SetActive(false);
             holder.transform.SetParent(parent, false);

@@ -2,11 +2,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DunGen;
 using HarmonyLib;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
 namespace Anomalies {
+    internal enum Kind { LoopRoom, LongWayBack }
+
     // Which anomalies does this day have, and place them. The die is the shared map seed, so host and clients agree.
     // Two things a day can hold: a Loop Room (one room deep) and a Long Way Back (a hallway whose way back runs long).
     internal static class Day {

@@ -86,7 +86,7 @@ namespace Anomalies
             if (len < 1) return "doorways together";
 
             var axis = offset / len;
-            var fE = Flat(a.transform.forward).normalized, fX = Flat(b.transform.forward).normalized;
+            Vector3 fE = Flat(a.transform.forward).normalized, fX = Flat(b.transform.forward).normalized;
             var bounds = t.Bounds;
 
             if (Vector3.Dot(fE, -axis) >= 0.95f && Vector3.Dot(fX, axis) >= 0.95f)
