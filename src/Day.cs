@@ -8,10 +8,11 @@ using UnityEngine;
 using Object = UnityEngine.Object;
 
 namespace Anomalies {
-    internal enum Kind { LoopRoom, LongWayBack }
+    internal enum Kind { LoopRoom, LongWayBack, DriftRoom, ShyLights }
 
     // Which anomalies does this day have, and place them. The die is the shared map seed, so host and clients agree.
-    // Two things a day can hold: a Loop Room (one room deep) and a Long Way Back (a hallway whose way back runs long).
+    // A day holds one or two of: a Loop Room (one room deep), a Long Way Back (a hallway whose way back runs long),
+    // a Drift Room (low gravity) and Shy Lights (lamps that fade while watched), besides the forced ones.
     internal static class Day {
         // Test overrides: prefer a Loop Room door that spawns a lock, and restrict the hallway shape.
         internal static bool PreferDoorForTest;
@@ -23,6 +24,8 @@ namespace Anomalies {
         private static readonly (Kind kind, int w)[] Weights = {
             (Kind.LoopRoom, 35),
             (Kind.LongWayBack, 25),
+            (Kind.DriftRoom, 20),
+            (Kind.ShyLights, 20),
         };
 
         internal static List<Kind> Draw(int seed, float dayChance) => Draw(seed, dayChance, out _);
@@ -51,11 +54,7 @@ namespace Anomalies {
             var entry0 = dungeon.MainPathTiles.Count > 0 ? dungeon.MainPathTiles[0] : null;
             foreach (var t in dungeon.AllTiles) {
                 if (t == null || t == entry0 || t.UsedDoorways.Count != 1) continue;
-                var b = t.Bounds;
-                var small = Mathf.Min(b.size.x, b.size.z);
-                var big = Mathf.Max(b.size.x, b.size.z);
-                if (small < 5f || big > 40f || b.size.y > 20f) continue; // normal room size
-                if (Special(t)) continue;
+                if (!NormalSize(t.Bounds) || Special(t)) continue;
                 if (t.GetComponentsInChildren<Light>(true).Length == 0) continue;
                 var door = t.UsedDoorways[0];
                 if (door == null || door.ConnectedDoorway == null) continue;
@@ -63,6 +62,15 @@ namespace Anomalies {
                 spots.Add((t, door));
             }
             return spots;
+        }
+
+        private static bool NormalSize(Bounds b) =>
+            Mathf.Min(b.size.x, b.size.z) >= 5f && Mathf.Max(b.size.x, b.size.z) <= 40f && b.size.y <= 20f;
+
+        // rooms for a one-room effect: normal size, not the entrance, nothing special, not taken today
+        internal static List<Tile> RoomCandidates(Dungeon dungeon, HashSet<Tile> taken) {
+            var entry0 = dungeon.MainPathTiles.Count > 0 ? dungeon.MainPathTiles[0] : null;
+            return dungeon.AllTiles.Where(t => t != null && t != entry0 && !taken.Contains(t) && NormalSize(t.Bounds) && !Special(t)).ToList();
         }
 
         // Why each hall failed, for the log: which check knocks most halls out tells us which rule is too tight
@@ -165,6 +173,8 @@ namespace Anomalies {
             Today.AddRange(Draw(seed, Plugin.DayChance.Value, out var rng));
             if (Plugin.ForceLoopRoom.Value && !Today.Contains(Kind.LoopRoom)) Today.Insert(0, Kind.LoopRoom);
             if (Plugin.ForceLongWayBack.Value && !Today.Contains(Kind.LongWayBack)) Today.Add(Kind.LongWayBack);
+            if (Plugin.ForceDriftRoom.Value && !Today.Contains(Kind.DriftRoom)) Today.Add(Kind.DriftRoom);
+            if (Plugin.ForceShyLights.Value && !Today.Contains(Kind.ShyLights)) Today.Add(Kind.ShyLights);
             Plugin.Log.LogInfo($"seed {seed}: anomalies today: {(Today.Count == 0 ? "none" : string.Join(", ", Today))}");
 
             if (Today.Contains(Kind.LoopRoom)) {
@@ -194,6 +204,21 @@ namespace Anomalies {
                     var (room, a, b) = hallSpots[rng.Next(hallSpots.Count)];
                     LongWayBack.Build(room, a, b, dungeon, seed);
                 }
+            }
+
+            var taken = new HashSet<Tile>();
+            if (LoopRoom.Instance != null) taken.Add(LoopRoom.Instance.Real);
+            if (LongWayBack.Instance != null) taken.Add(LongWayBack.Instance.Real);
+            if (Today.Contains(Kind.DriftRoom)) {
+                var rooms = RoomCandidates(dungeon, taken);
+                if (rooms.Count == 0) Plugin.Log.LogInfo("no room fits a Drift Room today");
+                else taken.Add(DriftRoom.Build(rooms[rng.Next(rooms.Count)], dungeon).Real);
+            }
+
+            if (Today.Contains(Kind.ShyLights)) {
+                var rooms = RoomCandidates(dungeon, taken).Where(t => ShyLights.LampRoots(t).Count > 0).ToList();
+                if (rooms.Count == 0) Plugin.Log.LogInfo("no room fits Shy Lights today");
+                else ShyLights.Build(rooms[rng.Next(rooms.Count)], dungeon);
             }
         }
     }
