@@ -30,7 +30,9 @@ namespace Anomalies.Tests
             s.Run("wait 4");
             Assert.True(room.Floating.ContainsKey(item));
             Assert.True(item.transform.position.y > spot.y + 0.3f);
+            s.Me.TeleportPlayer(spot + new Vector3(0.5f, 0, 0));
             Assert.Equal("picked up Bottle", s.Run("use"));
+            Assert.Same(item, s.Me.currentlyHeldObjectServer);
             s.Run("wait 0.1");
             Assert.False(room.Floating.ContainsKey(item));
         }
