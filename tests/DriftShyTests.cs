@@ -24,8 +24,9 @@ namespace Anomalies.Tests
             float inside = s.Jump();
             Assert.True(inside > outside * 1.4f, $"{inside} s in the room, {outside} s outside");
 
-            var item = Object.FindObjectsOfType<GrabbableObject>().First(g => !(g is WalkieTalkie));
             var spot = Floor(room.RealBounds);
+            var item = Object.FindObjectsOfType<GrabbableObject>().Where(g => !(g is WalkieTalkie))
+                .OrderBy(g => Vector3.Distance(g.transform.position, spot)).First();   // the room's own, if it has one
             item.transform.position = item.targetFloorPosition = spot;
             s.Run("wait 4");
             Assert.True(room.Floating.ContainsKey(item));
