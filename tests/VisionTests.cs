@@ -118,6 +118,37 @@ namespace Anomalies.Tests
         }
 
         [Fact]
+        public void EchoIsAShadowInShyLightsAndYourselfInTheLoop()
+        {
+            var s = Start("Echo", "ForceShyLights = true\n");
+            var shy = ShyLights.Instance;
+            s.Me.TeleportPlayer(new Vector3(shy.RealBounds.center.x, -200, shy.RealBounds.center.z));
+            for (int i = 0; i < 40 && Runner.Echo == null; i++) { s.Run("crew 0 2"); s.Run("crew 0 -2"); }
+            Assert.True(Runner.Echo.ShadowOnly);
+
+            s = Start("Echo", "ForceLoopRoom = true\n");
+            var loop = LoopRoom.Instance;
+            s.Run("walk 12 0");
+            s.Run("walk 0 8");
+            s.Run("wait 1");
+            s.Run("walk 0 -6");
+            s.Run("walk 0 6");
+            Assert.Equal(2, loop.Laps);
+            s.Run("wait 0.5");
+            for (int i = 0; i < 12 && Runner.Echo == null && loop.State == LoopRoom.Phase.InPocket; i++) s.Run("wait 0.5");
+            var echo = Runner.Echo;
+            Assert.NotNull(echo);
+            Assert.Equal(loop.LapStarts[2] - loop.LapStarts[1], echo.Lag, 3);
+            // where you stood a lap ago, taken to its match in the other copy
+            var then = Replay.Of(s.Me);
+            Assert.True(then.Span(Time.time - echo.Lag, out var i0, out var i1, out var f));
+            var was = then.RootPos(i0, i1, f);
+            var match = loop.PocketSide(was) > 0 ? loop.ToA1(loop.FromA2(was)) : loop.ToA2(loop.FromA1(was));
+            Assert.True(Vector3.Distance(match, echo.Root.position) < 0.01f);
+            Assert.NotEqual(loop.PocketSide(was), loop.PocketSide(echo.Root.position));
+        }
+
+        [Fact]
         public void BelowItsThresholdOrSwitchedOffNothingStarts()
         {
             var s = Start("PhantomSounds");
