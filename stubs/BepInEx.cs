@@ -168,12 +168,10 @@ namespace BepInEx.Configuration
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
         readonly Dictionary<(string, string), string> onDisk = new Dictionary<(string, string), string>();
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; }
 
         public ConfigFile(string path, bool saveOnInit)
         {
             ConfigFilePath = path;
-            SaveOnConfigSet = true;
             if (!File.Exists(path)) return;
             string section = "";
             foreach (var raw in File.ReadAllLines(path))

@@ -237,7 +237,6 @@ namespace UnityEngine
         readonly Color[] pixels;
         public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
         public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
     }
 
@@ -297,7 +296,6 @@ namespace UnityEngine
         public static AudioClip Create(string name, int samples, int channels, int frequency, bool stream)
             => new AudioClip { name = name, samples = samples, channels = channels, frequency = frequency, data = new float[samples * channels] };
         public bool SetData(float[] d, int offset) { Array.Copy(d, 0, data, offset, Math.Min(d.Length, data.Length - offset)); return true; }
-        public bool GetData(float[] d, int offset) { Array.Copy(data, offset, d, 0, Math.Min(d.Length, data.Length - offset)); return true; }
     }
 
     public class AudioSource : Behaviour
