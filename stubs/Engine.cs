@@ -161,7 +161,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => !destroyed && enabled && gameObject.activeInHierarchy;
     }
 
-    public class Coroutine { internal IEnumerator routine; internal float resumeAt; }
+    public class Coroutine { internal IEnumerator routine; internal MonoBehaviour owner; internal float resumeAt; }
 
     public class WaitForSeconds
     {
@@ -176,7 +176,7 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            var c = new Coroutine { routine = routine };
+            var c = new Coroutine { routine = routine, owner = this };
             routines.Add(c);
             Host.Advance(c);   // runs to its first yield at once, as Unity does
             return c;
@@ -242,8 +242,7 @@ namespace UnityEngine
 
         internal static void Advance(Coroutine c)
         {
-            var owner = behaviours.FirstOrDefault(b => b.routines.Contains(c));
-            if (!c.routine.MoveNext()) { owner?.routines.Remove(c); return; }
+            if (!c.routine.MoveNext()) { c.owner.routines.Remove(c); return; }
             c.resumeAt = c.routine.Current is WaitForSeconds w ? Time.time + w.seconds : 0f;
         }
 
