@@ -10,6 +10,7 @@ namespace Anomalies.Example
         static void Main(string[] args)
         {
             int seed = args.Length > 0 ? int.Parse(args[0]) : 1;
+            Day.TestShape = args.Length > 1 ? args[1] : null;   // straight or corner: the halls a Long Way Back may take
             var session = new Session(Directory.GetCurrentDirectory(), seed);
             string line;
             while ((line = Console.ReadLine()) != null)

@@ -7,10 +7,12 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
+using DunGen;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.Rendering.HighDefinition;
 
 namespace Anomalies.Example
 {
@@ -174,6 +176,29 @@ namespace Anomalies.Example
                    $"insanity {Me.insanityLevel:F0}/{Me.maxInsanityLevel:F0}";
         }
 
+        // The renderer's part: what is in your camera's view within 30 m (walls are not modelled).
+        string Look()
+        {
+            var cam = Me.gameplayCamera;
+            var planes = GeometryUtility.CalculateFrustumPlanes(cam);
+            var seen = UnityEngine.Object.FindObjectsOfType<Renderer>()
+                .Where(r => r.enabled && Vector3.Distance(r.bounds.center, cam.transform.position) <= 30f && GeometryUtility.TestPlanesAABB(planes, r.bounds))
+                .OrderBy(r => Vector3.Distance(r.bounds.center, cam.transform.position))
+                .Select(r =>
+                {
+                    var item = r.GetComponentInParent<GrabbableObject>();
+                    var player = r.GetComponentInParent<PlayerControllerB>();
+                    var light = r.GetComponentInChildren<HDAdditionalLightData>();
+                    var room = r.GetComponentInParent<Tile>();
+                    var what = item != null ? "item " + item.itemProperties.itemName
+                        : player != null ? "player " + player.playerUsername
+                        : light != null && room != null ? $"lamp of {room.name}, dimmer {light.lightDimmer:F2},"
+                        : r.transform.root.name;
+                    return $"{what} at {r.bounds.center}";
+                }).ToList();
+            return seen.Count > 0 ? string.Join("\n", seen) : "nothing in view";
+        }
+
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
         /// <summary>One command line; returns what it answers.</summary>
@@ -192,7 +217,8 @@ namespace Anomalies.Example
                 case "drop": return Drop();
                 case "menu": return Menu(line.Trim().Substring(4).Trim());
                 case "where": return Where();
-                default: return "commands: walk DX DZ, turn DEG, jump, crew DX DZ, wait S, use, drop, menu [LABEL [VALUE]], where";
+                case "look": return Look();
+                default: return "commands: walk DX DZ, turn DEG, jump, crew DX DZ, wait S, use, drop, menu [LABEL [VALUE]], where, look";
             }
         }
     }

@@ -358,6 +358,7 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform root => _parent is null ? this : _parent.root;
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
