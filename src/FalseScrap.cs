@@ -105,8 +105,9 @@ internal class FalseScrap : MonoBehaviour {
     }
 
     /// <summary>
-    /// Builds the whole vision under one inactive root and only activates it at the end; the item's
-    /// resting tilt is kept and only the turn about the vertical axis is random.
+    /// Builds the whole vision under one inactive root, woken only to measure the model, and
+    /// activates it at the end; the item's resting tilt is kept and only the turn about the
+    /// vertical axis is random.
     /// </summary>
     internal static FalseScrap Make(Item item, Vector3 floor, int value) {
         var go = new GameObject("Anomalies.FalseScrap " + item.itemName);
@@ -136,12 +137,15 @@ internal class FalseScrap : MonoBehaviour {
         fs.Model = copy.Root;
         copy.Root.SetActive(true);
 
-        // Where it sits: the renderers near the floor point. Read now, while everything is live.
+        // Where it sits: the renderers near the floor point. The root is woken for the read, as
+        // renderers under an inactive object have empty bounds at the origin.
+        go.SetActive(true);
         var visible = copy.Root.GetComponentsInChildren<Renderer>(true)
             .Where(r => r.enabled && (r.bounds.center - pos).sqrMagnitude < 4f).ToArray();
         // With none found, a 0.3 m cube centred 0.15 m above the point is used instead.
         var b = visible.Length != 0 ? visible[0].bounds : new Bounds(pos + Vector3.up * 0.15f, Vector3.one * 0.3f);
         foreach (var r in visible) b.Encapsulate(r.bounds);
+        go.SetActive(false);
         // For example, bounds of 3 by 0.4 by 0.1 m become 2 by 0.4 by 0.1, and the grab box below
         // widens the last side to 0.25 m.
         b.size = Vector3.Min(b.size, Vector3.one * 2f); // no bigger than two metres each way

@@ -210,7 +210,8 @@ namespace UnityEngine
         public Vector3 localSize = Vector3.one;
         readonly Dictionary<int, Dictionary<int, Color>> blocks = new Dictionary<int, Dictionary<int, Color>>();
         public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
-        public Bounds bounds => new Bounds(transform.position, Vector3.Scale(transform.lossyScale, localSize));
+        // As in the engine, a renderer under an inactive object has empty bounds at the origin.
+        public Bounds bounds => gameObject.activeInHierarchy ? new Bounds(transform.position, Vector3.Scale(transform.lossyScale, localSize)) : default;
         public void GetPropertyBlock(MaterialPropertyBlock b, int slot)
             => b.colors = blocks.TryGetValue(slot, out var c) ? new Dictionary<int, Color>(c) : new Dictionary<int, Color>();
         public void SetPropertyBlock(MaterialPropertyBlock b, int slot)

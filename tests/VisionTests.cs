@@ -60,6 +60,8 @@ namespace Anomalies.Tests
             Assert.NotNull(fs);
             Assert.Equal($"Value: ${fs.Value}", fs.Node.subText);
             Assert.InRange(fs.Value, 20, 120);
+            // The grab box is measured from the bottle's model (0.2 by 0.3 by 0.2 m), not the 0.3 m cube.
+            Assert.Equal(0.25f, fs.Trigger.GetComponent<BoxCollider>().size.x, 3);
             s.WalkTo(fs.Trigger.transform.position);
             Assert.StartsWith("used Grab", s.Run("use"));
             s.Run("wait 0.1");
