@@ -104,9 +104,9 @@ namespace Anomalies
 
         internal void AfterPlayerUpdate(PlayerControllerB p)
         {
-            // Recomputed every frame, so leaving the room, dying or Awake_ turning false stops the
+            // Recomputed every frame, so leaving the room, dying or IsAwake turning false stops the
             // effect on the next Update.
-            LocalIn = Awake_ && p.isPlayerControlled && !p.isPlayerDead && InRoom(p.transform.position);
+            LocalIn = IsAwake && p.isPlayerControlled && !p.isPlayerDead && InRoom(p.transform.position);
             if (LocalIn) Hint.Mark(Real, Real != null ? Real.transform : null, RealBounds);
             // Grounded, jetpack, ladder and underwater movement have their own vertical handling
             // and are left alone; so are scripted interact animations, except the shocking
@@ -128,7 +128,7 @@ namespace Anomalies
 
         void LateUpdate()
         {
-            bool active = Awake_;
+            bool active = IsAwake;
             if (Time.time >= nextScan)
             {
                 nextScan = Time.time + 0.5f;

@@ -1,6 +1,6 @@
 /*
  * Base for anomalies bound to one dungeon tile. Make creates the effect's object in the dungeon's
- * scene and records the tile and its bounds. Subclasses say whether they are forced, and Awake_
+ * scene and records the tile and its bounds. Subclasses say whether they are forced, and IsAwake
  * decides from that and the in-game hour whether the effect may act.
  */
 using BepInEx.Logging;
@@ -30,7 +30,7 @@ internal abstract class RoomEffect : MonoBehaviour {
         return b.Contains(feet + Vector3.up * 0.5f);
     }
 
-    internal bool Awake_ => Forced || Clock() >= Plugin.NotBeforeHour.Value;
+    internal bool IsAwake => Forced || Clock() >= Plugin.NotBeforeHour.Value;
 
     protected static float Clock() {
         var tod = TimeOfDay.Instance;

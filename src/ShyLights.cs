@@ -98,7 +98,7 @@ namespace Anomalies
             PlayerControllerB p = Local;
             Camera cam = p != null ? p.gameplayCamera : null;
             bool mine = p != null && p.isPlayerControlled && !p.isPlayerDead;
-            LocalIn = !TestOff && Awake_ && mine && cam != null && InRoom(p.transform.position);
+            LocalIn = !TestOff && IsAwake && mine && cam != null && InRoom(p.transform.position);
             Visions.WantShadow = LocalIn;
             if (LocalIn) Hint.Mark(Real, Real != null ? Real.transform : null, RealBounds);
             float half = Plugin.ShyAngle.Value;
