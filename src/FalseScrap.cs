@@ -151,34 +151,34 @@ internal class FalseScrap : MonoBehaviour {
         b.size = Vector3.Min(b.size, Vector3.one * 2f); // no bigger than two metres each way
 
         // Grabbable, the way the game itself does it: an interact trigger on its own trigger volume.
-        var gameObj = new GameObject("Grab");
-        gameObj.transform.SetParent(go.transform, false);
-        gameObj.transform.position = b.center;
-        gameObj.layer = LayerMask.NameToLayer("InteractableObject");
-        gameObj.tag = "InteractTrigger";
-        var box = gameObj.AddComponent<BoxCollider>();
+        var grabGo = new GameObject("Grab");
+        grabGo.transform.SetParent(go.transform, false);
+        grabGo.transform.position = b.center;
+        grabGo.layer = LayerMask.NameToLayer("InteractableObject");
+        grabGo.tag = "InteractTrigger";
+        var box = grabGo.AddComponent<BoxCollider>();
         box.size = Vector3.Max(b.size, Vector3.one * 0.25f);
         box.isTrigger = true;
 
-        var result = gameObj.AddComponent<InteractTrigger>();
+        var trigger = grabGo.AddComponent<InteractTrigger>();
         // Public UnityEvents start out null on a component added at runtime; fill them in
         foreach (var f in typeof(InteractTrigger).GetFields(BindingFlags.Public | BindingFlags.Instance)) {
-            if (typeof(UnityEventBase).IsAssignableFrom(f.FieldType) && f.GetValue(result) == null) {
-                f.SetValue(result, Activator.CreateInstance(f.FieldType));
+            if (typeof(UnityEventBase).IsAssignableFrom(f.FieldType) && f.GetValue(trigger) == null) {
+                f.SetValue(trigger, Activator.CreateInstance(f.FieldType));
             }
         }
 
-        result.hoverTip = "Grab : [E]";
-        result.hoverIcon = GameNetworkManager.Instance.localPlayerController != null
+        trigger.hoverTip = "Grab : [E]";
+        trigger.hoverIcon = GameNetworkManager.Instance.localPlayerController != null
             ? GameNetworkManager.Instance.localPlayerController.grabItemIcon : null;
-        result.interactable = true;
-        result.oneHandedItemAllowed = true;
-        result.twoHandedItemAllowed = false;
-        result.holdInteraction = false;
-        result.interactCooldown = false;
+        trigger.interactable = true;
+        trigger.oneHandedItemAllowed = true;
+        trigger.twoHandedItemAllowed = false;
+        trigger.holdInteraction = false;
+        trigger.interactCooldown = false;
         // An interaction only runs Crumble.
-        result.onInteract.AddListener(_ => fs.Crumble());
-        fs.Trigger = result;
+        trigger.onInteract.AddListener(_ => fs.Crumble());
+        fs.Trigger = trigger;
 
         // Its own scan node, shown as scrap with its value.
         var nodeGo = new GameObject("ScanNode");

@@ -37,7 +37,7 @@ namespace Anomalies
 
         internal readonly List<DunGen.Doorway> Sides = new List<DunGen.Doorway>();   // every other connected doorway of the hall
         internal readonly List<EndDoor> EndDoors = new List<EndDoor>();
-        private readonly List<(Animator pocket, Animator original)> lights = new List<(Animator, Animator)>();
+        private readonly List<(Animator real, Animator copy)> lights = new List<(Animator, Animator)>();
         private readonly List<GameObject> standIns = new List<GameObject>();
         private readonly List<Cloner.Copy> hallCopies = new List<Cloner.Copy>();
 
@@ -103,12 +103,12 @@ namespace Anomalies
             if (Mathf.Abs(Vector3.Dot(fE, fX)) < 0.1f)
             {
                 if (Mathf.Max(bounds.size.x, bounds.size.z) > 20) return $"corner {bounds.size.x:F0}x{bounds.size.z:F0} m";
-                float px = RingTurn(fE, fX);
-                var pv = RingPivot(a.transform.position, b.transform.position, px);
+                float turn = RingTurn(fE, fX);
+                var pivot = RingPivot(a.transform.position, b.transform.position, turn);
                 var quarters = new Bounds[RingCopies];
                 for (int i = 0; i < RingCopies; i++)
                 {
-                    quarters[i] = Turned(bounds, pv, px * i);
+                    quarters[i] = Turned(bounds, pivot, turn * i);
                     quarters[i].Expand(-1);     // 0.5 m either side: copies that only touch do not count
                 }
                 for (int i = 0; i < RingCopies; i++)
@@ -181,7 +181,7 @@ namespace Anomalies
             PairShape(hall, e, x, out bool straight);
             Ring = !straight;
             Step = PX - PE;
-            var on = Flat(Step); Axis = on.normalized;
+            var flatStep = Flat(Step); Axis = flatStep.normalized;
             Right = Vector3.Cross(Vector3.up, Axis);
             if (Ring)
             {
@@ -195,7 +195,7 @@ namespace Anomalies
             }
             else
             {
-                Length = on.magnitude;
+                Length = flatStep.magnitude;
             }
             foreach (var s in hall.UsedDoorways)
                 if (s != null && s != e && s != x && s.ConnectedDoorway != null) Sides.Add(s);
@@ -225,11 +225,11 @@ namespace Anomalies
             pocket.SetActive(false);
             pocket.transform.SetParent(transform, false);
 
-            var hallMap = PocketKit.PoweredLightAnimators(hall);
+            var keep = PocketKit.PoweredLightAnimators(hall);
             for (int i = 0; i < span; i++)
             {
                 var c = Cloner.Make(hall.gameObject, pocket.transform, ToCopy(hall.transform.position, i),
-                                    Rot(i) * hall.transform.rotation, hallMap);
+                                    Rot(i) * hall.transform.rotation, keep);
                 c.Root.name = $"H{i} {hall.name}";
                 PocketKit.CollectLights(c, lights);
                 PocketKit.FixCulledState(c, hall);
@@ -438,14 +438,14 @@ namespace Anomalies
             c.Root.name = "Room" + tag + " " + room.name;
             PocketKit.CollectLights(c, lights);
             PocketKit.FixCulledState(c, room);
-            int sealed_ = 0, open = 0;
+            int walled = 0, open = 0;
             foreach (var s in room.UsedDoorways)
             {
                 if (s == null || s == toHall) continue;
                 var piece = PocketKit.SealDoorway(s, c.Root.transform, p => p + shift, Quaternion.identity);
-                if (piece != null) sealed_++; else open++;
+                if (piece != null) walled++; else open++;
             }
-            V($"room {tag}: {room.name}, {sealed_} doorways walled, {open} left open (no blocker)");
+            V($"room {tag}: {room.name}, {walled} doorways walled, {open} left open (no blocker)");
         }
 
         // The turn of copy i.
@@ -456,9 +456,9 @@ namespace Anomalies
         {
             if (Ring)
             {
-                var rot = Turned(b, Pivot, Turn * i);
-                rot.center += offset;
-                return rot;
+                var turned = Turned(b, Pivot, Turn * i);
+                turned.center += offset;
+                return turned;
             }
             b.center += offset + Step * i;
             return b;

@@ -17,7 +17,7 @@ namespace Anomalies
 
         private static readonly Quaternion Flip = Quaternion.Euler(0, 180f, 0);
 
-        private readonly List<(Animator a1, Animator a2)> lights = new List<(Animator, Animator)>();
+        private readonly List<(Animator real, Animator copy)> lights = new List<(Animator, Animator)>();
         private readonly List<GameObject> standIns = new List<GameObject>();
         private GameObject pocket;
         private Cloner.Copy a1, a2;
@@ -69,9 +69,9 @@ namespace Anomalies
             DoorPos = door.transform.position;
             var fwd = door.transform.forward; fwd.y = 0;
             fwd.Normalize();
-            // make sure it faces into the room, not out of it
-            Vector3 inward = DoorPos - RealBounds.center; inward.y = 0;
-            if (Vector3.Dot(fwd, inward) < 0) fwd = -fwd;
+            // make sure it faces out of the room, away from its centre
+            Vector3 outward = DoorPos - RealBounds.center; outward.y = 0;
+            if (Vector3.Dot(fwd, outward) < 0) fwd = -fwd;
             DoorFwd = fwd;
             DoorRight = Vector3.Cross(Vector3.up, fwd);
 
@@ -150,12 +150,12 @@ namespace Anomalies
             foreach (var t in dungeon.AllTiles)
                 if (t != null) all.Encapsulate(t.Bounds);
 
-            float ps = Mathf.Max(RealBounds.size.x, RealBounds.size.z) * 1.5f + 5f;   // pocket footprint estimate
+            float footprint = Mathf.Max(RealBounds.size.x, RealBounds.size.z) * 1.5f + 5f;   // pocket footprint estimate
             float drop = (all.min.y - 40f) - RealBounds.max.y;
             if (RealBounds.min.y + drop >= -560f && RealBounds.max.y + drop <= -110f)
                 return new Vector3(0, drop, 0);
 
-            return new Vector3(all.max.x + 60f + ps - RealBounds.center.x, 0, 0);
+            return new Vector3(all.max.x + 60f + footprint - RealBounds.center.x, 0, 0);
         }
 
         internal Vector3 ToA1(Vector3 x) => x + Offset;
@@ -417,24 +417,24 @@ namespace Anomalies
 
         internal static void Register()
         {
-            var cmm = NetworkManager.Singleton;
-            if (cmm == null || cmm.CustomMessagingManager == null || registeredOn == cmm.CustomMessagingManager) return;
-            cmm.CustomMessagingManager.RegisterNamedMessageHandler(SnapMsg, OnSnap);
-            cmm.CustomMessagingManager.RegisterNamedMessageHandler(ReturnMsg, OnReturn);
-            registeredOn = cmm.CustomMessagingManager;
+            var nm = NetworkManager.Singleton;
+            if (nm == null || nm.CustomMessagingManager == null || registeredOn == nm.CustomMessagingManager) return;
+            nm.CustomMessagingManager.RegisterNamedMessageHandler(SnapMsg, OnSnap);
+            nm.CustomMessagingManager.RegisterNamedMessageHandler(ReturnMsg, OnReturn);
+            registeredOn = nm.CustomMessagingManager;
         }
 
         internal static void SendSnap(PlayerControllerB p, Vector3 pos, float yaw)
         {
-            var cmm = NetworkManager.Singleton;
-            if (cmm == null || !cmm.IsListening) return;
+            var nm = NetworkManager.Singleton;
+            if (nm == null || !nm.IsListening) return;
             using var w = new FastBufferWriter(32, Unity.Collections.Allocator.Temp);
             int id = (int)p.playerClientId;
             w.WriteValueSafe(in id);
             w.WriteValueSafe(in pos);
             w.WriteValueSafe(in yaw);
-            if (cmm.IsServer) cmm.CustomMessagingManager.SendNamedMessageToAll(SnapMsg, w, NetworkDelivery.ReliableSequenced);
-            else cmm.CustomMessagingManager.SendNamedMessage(SnapMsg, NetworkManager.ServerClientId, w, NetworkDelivery.ReliableSequenced);
+            if (nm.IsServer) nm.CustomMessagingManager.SendNamedMessageToAll(SnapMsg, w, NetworkDelivery.ReliableSequenced);
+            else nm.CustomMessagingManager.SendNamedMessage(SnapMsg, NetworkManager.ServerClientId, w, NetworkDelivery.ReliableSequenced);
         }
 
         private static void OnSnap(ulong sender, FastBufferReader r)
@@ -442,14 +442,14 @@ namespace Anomalies
             r.ReadValueSafe(out int id);
             r.ReadValueSafe(out Vector3 pos);
             r.ReadValueSafe(out float yaw);
-            var cmm = NetworkManager.Singleton;
-            if (cmm.IsServer && sender != 0)
+            var nm = NetworkManager.Singleton;
+            if (nm.IsServer && sender != 0)
             {
                 if (!IsSendersPlayer(sender, id)) return;
                 using var w = new FastBufferWriter(32, Unity.Collections.Allocator.Temp);
                 w.WriteValueSafe(in id); w.WriteValueSafe(in pos); w.WriteValueSafe(in yaw);
-                foreach (var c in cmm.ConnectedClientsIds)
-                    if (c != sender && c != 0) cmm.CustomMessagingManager.SendNamedMessage(SnapMsg, c, w, NetworkDelivery.ReliableSequenced);
+                foreach (var c in nm.ConnectedClientsIds)
+                    if (c != sender && c != 0) nm.CustomMessagingManager.SendNamedMessage(SnapMsg, c, w, NetworkDelivery.ReliableSequenced);
             }
             var sor = StartOfRound.Instance;
             if (sor == null || id < 0 || id >= sor.allPlayerScripts.Length) return;
@@ -470,32 +470,32 @@ namespace Anomalies
 
         internal static void SendReturn(GrabbableObject g, Vector3 to)
         {
-            var cmm = NetworkManager.Singleton;
-            if (cmm == null || !cmm.IsListening || g.NetworkObject == null) { Place(g, to); return; }
+            var nm = NetworkManager.Singleton;
+            if (nm == null || !nm.IsListening || g.NetworkObject == null) { Place(g, to); return; }
             using var w = new FastBufferWriter(32, Unity.Collections.Allocator.Temp);
             ulong id = g.NetworkObjectId;
             w.WriteValueSafe(in id);
             w.WriteValueSafe(in to);
-            if (cmm.IsServer)
+            if (nm.IsServer)
             {
                 Place(g, to);
-                cmm.CustomMessagingManager.SendNamedMessageToAll(ReturnMsg, w, NetworkDelivery.ReliableSequenced);
+                nm.CustomMessagingManager.SendNamedMessageToAll(ReturnMsg, w, NetworkDelivery.ReliableSequenced);
             }
-            else cmm.CustomMessagingManager.SendNamedMessage(ReturnMsg, NetworkManager.ServerClientId, w, NetworkDelivery.ReliableSequenced);
+            else nm.CustomMessagingManager.SendNamedMessage(ReturnMsg, NetworkManager.ServerClientId, w, NetworkDelivery.ReliableSequenced);
         }
 
         private static void OnReturn(ulong sender, FastBufferReader r)
         {
             r.ReadValueSafe(out ulong id);
             r.ReadValueSafe(out Vector3 to);
-            var cmm = NetworkManager.Singleton;
-            if (cmm.IsServer && sender != 0)
+            var nm = NetworkManager.Singleton;
+            if (nm.IsServer && sender != 0)
                 using (var w = new FastBufferWriter(32, Unity.Collections.Allocator.Temp))
                 {
                     w.WriteValueSafe(in id); w.WriteValueSafe(in to);
-                    cmm.CustomMessagingManager.SendNamedMessageToAll(ReturnMsg, w, NetworkDelivery.ReliableSequenced);
+                    nm.CustomMessagingManager.SendNamedMessageToAll(ReturnMsg, w, NetworkDelivery.ReliableSequenced);
                 }
-            if (cmm.SpawnManager.SpawnedObjects.TryGetValue(id, out var obj) && obj.TryGetComponent<GrabbableObject>(out var g)) Place(g, to);
+            if (nm.SpawnManager.SpawnedObjects.TryGetValue(id, out var obj) && obj.TryGetComponent<GrabbableObject>(out var g)) Place(g, to);
         }
 
         private static void Place(GrabbableObject g, Vector3 to)
