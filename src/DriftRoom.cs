@@ -157,8 +157,8 @@ namespace Anomalies
             {
                 // Dust runs only while the local player is within the room's half-diagonal plus 25
                 // m of its centre.
-                bool near = active && RoomEffect.Local != null
-                    && Vector3.Distance(RoomEffect.Local.transform.position, RealBounds.center) < RealBounds.extents.magnitude + 25f;
+                bool near = active && Local != null
+                    && Vector3.Distance(Local.transform.position, RealBounds.center) < RealBounds.extents.magnitude + 25f;
                 if (near && !Dust.isPlaying) Dust.Play();
                 else if (!near && Dust.isPlaying) Dust.Stop();
             }
@@ -234,7 +234,6 @@ namespace Anomalies
                 // Rise starts between 0.5 and 1.6 m before the ceiling check.
                 float rise = 0.5f + (float)rnd.NextDouble() * 1.1f;
                 // Keep the item below the ceiling, allowing for its own size.
-                int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -1;
                 float radius = 0.3f;
                 Renderer mine = g.GetComponentInChildren<Renderer>();
                 // The radius is the renderer bounds' half-diagonal, kept between 0.1 and 1.2 m;
@@ -243,7 +242,7 @@ namespace Anomalies
                 // Example: a ceiling 2 m above the floor gives up.distance 1.7, so the cap is 1.7
                 // + 0.3 − radius 0.5 − 0.3 = 1.2 m; a cap below 0.15 m still lifts 0.15 m, and
                 // with no hit within 6 m the seeded rise stands.
-                if (Physics.Raycast(floor + Vector3.up * 0.3f, Vector3.up, out RaycastHit up, 6f, mask, QueryTriggerInteraction.Ignore))
+                if (Physics.Raycast(floor + Vector3.up * 0.3f, Vector3.up, out RaycastHit up, 6f, Haunt.Mask, QueryTriggerInteraction.Ignore))
                     rise = Mathf.Clamp(Mathf.Min(rise, up.distance + 0.3f - radius - 0.3f), 0.15f, rise);
                 // Initialisers draw from the seeded generator in written order, so reordering them
                 // changes every item's float on every client. Period is 4 to 7 s, Spin 6 to 18
@@ -287,8 +286,7 @@ namespace Anomalies
             // hit, the bounds' bottom is used.
             Bounds b = RealBounds;
             float floorY = b.min.y;
-            int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -1;
-            if (Physics.Raycast(new Vector3(b.center.x, b.max.y - 0.2f, b.center.z), Vector3.down, out RaycastHit hit, b.size.y, mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(new Vector3(b.center.x, b.max.y - 0.2f, b.center.z), Vector3.down, out RaycastHit hit, b.size.y, Haunt.Mask, QueryTriggerInteraction.Ignore))
                 floorY = hit.point.y;
             float area = b.size.x * b.size.z;
             // Dust and hum are built in separate try blocks so one failing leaves the other; a
@@ -387,7 +385,7 @@ namespace Anomalies
                 hum.volume = 0.5f;
                 // Route through the room's own mixer group, or else the local player's.
                 AudioSource roomAudio = Real.GetComponentInChildren<AudioSource>(true);
-                PlayerControllerB local = RoomEffect.Local;
+                PlayerControllerB local = Local;
                 hum.outputAudioMixerGroup = roomAudio != null && roomAudio.outputAudioMixerGroup != null ? roomAudio.outputAudioMixerGroup
                     : local != null && local.movementAudio != null ? local.movementAudio.outputAudioMixerGroup : null;
                 Hum = hum;
@@ -453,7 +451,7 @@ namespace Anomalies
         {
             // Keys are copied first because Land removes entries; every floater is set back down
             // before the room goes away.
-            foreach (GrabbableObject g in System.Linq.Enumerable.ToList(Floating.Keys)) Land(g);
+            foreach (GrabbableObject g in Floating.Keys.ToList()) Land(g);
             if (Instance == this) Instance = null;
         }
     }

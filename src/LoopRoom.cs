@@ -30,7 +30,7 @@ namespace Anomalies
 
         internal static LoopRoom Instance;
         internal static bool Hold;                // the director's settle window: true while a player is on a fresh target
-        internal DunGen.Tile Real;
+        internal Tile Real;
         internal Doorway Door;
         internal Bounds RealBounds;
         internal Vector3 DoorPos, DoorFwd, DoorRight, Offset;
@@ -51,7 +51,7 @@ namespace Anomalies
 
         private static void V(string s) { if (Plugin.VerboseLog.Value) Plugin.Log.LogInfo("[Loop] " + s); }
 
-        internal static LoopRoom Build(DunGen.Tile tile, Doorway door, DunGen.Dungeon dungeon, int seed)
+        internal static LoopRoom Build(Tile tile, Doorway door, Dungeon dungeon, int seed)
         {
             var go = new GameObject("Anomalies.LoopRoom");
             SceneManager.MoveGameObjectToScene(go, dungeon.gameObject.scene);
@@ -61,7 +61,7 @@ namespace Anomalies
             return room;
         }
 
-        private void Init(DunGen.Tile tile, Doorway door, DunGen.Dungeon dungeon, int seed)
+        private void Init(Tile tile, Doorway door, Dungeon dungeon, int seed)
         {
             Real = tile;
             Door = door;
@@ -144,7 +144,7 @@ namespace Anomalies
 
         // Put the pocket below the whole dungeon if that keeps it between -560 and -110.
         // Otherwise put it east of the dungeon bounds with a margin.
-        private Vector3 PickOffset(DunGen.Dungeon dungeon)
+        private Vector3 PickOffset(Dungeon dungeon)
         {
             var all = RealBounds;
             foreach (var t in dungeon.AllTiles)
@@ -179,7 +179,7 @@ namespace Anomalies
             nextDoorBind = Time.time + 1f;
             foreach (var dl in UnityEngine.Object.FindObjectsOfType<DoorLock>())
             {
-                var no = dl.GetComponentInParent<Unity.Netcode.NetworkObject>();
+                var no = dl.GetComponentInParent<NetworkObject>();
                 var root = no != null ? no.transform : dl.transform;
                 if ((root.position - doorSpawner.position).sqrMagnitude > 0.25f) continue;
                 var copy = Cloner.Make(root.gameObject, a1.Root.transform, root.position + Offset, root.rotation, null);
