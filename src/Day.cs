@@ -5,7 +5,6 @@ using System.Linq;
 using DunGen;
 using HarmonyLib;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace Anomalies {
     internal enum Kind { LoopRoom, LongWayBack, DriftRoom, ShyLights }

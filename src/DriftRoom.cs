@@ -8,7 +8,6 @@
  * static Instance that both patches read and creates the dust and hum that LateUpdate starts and
  * stops.
  */
-using BepInEx.Logging;
 using GameNetcodeStuff;
 using HarmonyLib;
 using System;

@@ -9,8 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using BepInEx.Logging;
 using DunGen;
 using GameNetcodeStuff;
 using UnityEngine;

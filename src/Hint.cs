@@ -3,8 +3,6 @@
  * dictionary so a room is marked once; Clear forgets all marks.
  */
 using System.Collections.Generic;
-using BepInEx.Logging;
-using DunGen;
 using UnityEngine;
 
 namespace Anomalies;

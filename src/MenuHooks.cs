@@ -8,7 +8,6 @@ using System;
 using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
-using UnityEngine;
 
 namespace Anomalies;
 

@@ -6,7 +6,6 @@
  * prefers a lit point and falls back to the first dark one. Make builds the stripped copy there
  * and sets Chest and Born, which Tick then reads to judge distance, age, sight and a steady gaze.
  */
-using DunGen;
 using GameNetcodeStuff;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,13 +6,9 @@
  * StepsPending, and Update then watches the local player's speed each frame and plays them at the
  * next real stop within 30 s.
  */
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using BepInEx.Logging;
-using DunGen;
 using GameNetcodeStuff;
 using UnityEngine;
 

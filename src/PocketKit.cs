@@ -4,7 +4,6 @@ using System.Reflection;
 using DunGen;
 using GameNetcodeStuff;
 using HarmonyLib;
-using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Rendering.HighDefinition;
 

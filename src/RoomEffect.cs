@@ -3,7 +3,6 @@
  * scene and records the tile and its bounds. Subclasses say whether they are forced, and IsAwake
  * decides from that and the in-game hour whether the effect may act.
  */
-using BepInEx.Logging;
 using DunGen;
 using GameNetcodeStuff;
 using Unity.Netcode;

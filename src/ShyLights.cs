@@ -10,7 +10,6 @@ using System.Linq;
 using DunGen;
 using UnityEngine;
 using UnityEngine.Rendering.HighDefinition;
-using HarmonyLib;
 using GameNetcodeStuff;
 
 namespace Anomalies
