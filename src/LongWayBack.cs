@@ -294,7 +294,7 @@ namespace Anomalies
             int n = hallCopies.Count;
             bool atXBound = EndDoors.Any(d => d.AtX);
             if (atX || !atXBound) return Enumerable.Range(0, n);
-            return Ring ? Enumerable.Empty<int>() : (IEnumerable<int>)new[] { 0 };
+            return Ring ? Enumerable.Empty<int>() : new[] { 0 };
         }
 
         // The doors are spawned over the network after the build, so they are looked for
